@@ -47,7 +47,7 @@ namespace CydeRex
 			}
 			catch (Exception ex)
 			{
-				ExceptionHandler.Handle(ex, (Dictionary<string, string>)null);
+				ExceptionHandler.Handle(ex, null);
 
 				return -1;
 			}
