@@ -1,7 +1,6 @@
 using CTS.Data;
 using NLog;
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 
